@@ -31,6 +31,7 @@ namespace UnityEngine
         public float x = x;
         public float y = y;
         public float z = z;
+        public static Vector3 zero => default;
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
