@@ -144,6 +144,9 @@ namespace LevelEasily.Tests
         {
             Play.Start();
             var rates = Rates();
+            var left = Heightmap.FindHeightmap(Vector3.zero);
+            left.GetAndCreateTerrainCompiler().m_smoothDelta[(1 + 32) * 65 + 64] = 0.3f;
+            left.Poke(false);
             var plan = AreaPlan.Measure(new RectInt(new Vector2Int(31, 0), new Vector2Int(2, 2)), 50f, true, true, null, 0);
             Plenty(rates).Select(plan, new Vector3(32f, 0f, 1f), rates);
             var claim = TerrainWriter.Claim(plan);
