@@ -61,7 +61,7 @@ namespace LevelEasily
                 var heightmap = Heightmap.FindHeightmap(point);
                 // Points with no heightmap or height are skipped, so the plan can hold fewer
                 // vertices than the grid and TryGet returns false for them.
-                if (!(bool)heightmap || !heightmap.GetWorldHeight(point, out point.y))
+                if (!heightmap || !heightmap.GetWorldHeight(point, out point.y))
                 {
                     continue;
                 }
@@ -98,7 +98,7 @@ namespace LevelEasily
         {
             // Without an initialised compiler the current height is taken as the base, with no
             // smoothing.
-            if (!(bool)compiler || !compiler.m_initialized)
+            if (!compiler || !compiler.m_initialized)
             {
                 return (point.y, 0f);
             }
@@ -115,7 +115,7 @@ namespace LevelEasily
             float delta = compiler.m_levelDelta[i];
             float smooth = compiler.m_smoothDelta[i];
             // The combined delta is clamped to ±8, matching the goal clamp.
-            return (point.y - Mathf.Clamp(delta + smooth, -8f, 8f), smooth);
+            return (point.y - Mathf.Clamp(delta + smooth, -VanillaLevelLimit, VanillaLevelLimit), smooth);
         }
 
         private static void Classify(VertexPlan v, float smoothDelta, bool freeFill, bool hasPickaxe,
@@ -164,7 +164,7 @@ namespace LevelEasily
             {
                 var piece = Overlaps[i].GetComponentInParent<Piece>();
                 // The ghost piece itself never blocks; without a ghost any piece does.
-                if ((bool)piece && ((bool)(Object)ghost == false || piece.gameObject != ghost))
+                if (piece && (!ghost || piece.gameObject != ghost))
                 {
                     return true;
                 }
