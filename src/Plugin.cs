@@ -169,7 +169,7 @@ namespace LevelEasily
             var target = this.lockedHeight ?? ground;
             // a target that cuts at or below the surface under the player is a free fill: it meets the ground they stand on,
             // so the surplus heaps up there and no rock is needed to raise anything
-            var freeFill = target <= ground + 0.01f;
+            var freeFill = target <= ground + AreaPlan.ChangeThreshold;
             var pickaxeMatters = this.budget.Pickaxe != null;
             // Measured again after the interval even when nothing moved, so terrain changed by
             // someone else still shows.
@@ -231,10 +231,10 @@ namespace LevelEasily
             {
                 // The lock key toggles: the first press takes the aimed height, the next press
                 // drops both the height and the grid.
-                this.lockedHeight = this.lockedHeight == null ? AimedHeight(player) : (float?)null;
+                this.lockedHeight = this.lockedHeight == null ? AimedHeight(player) : null;
                 // The anchor comes from the plan built last frame, so the grid locks where the
                 // area was last shown; with no plan yet the grid keeps following the cursor.
-                this.gridAnchor = this.lockedHeight == null ? (Vector2Int?)null : this.plan?.Area.min;
+                this.gridAnchor = this.lockedHeight == null ? null : this.plan?.Area.min;
             }
             var move = Steps(this.raiseKey, this.lowerKey);
             if (move == 0)
@@ -320,7 +320,7 @@ namespace LevelEasily
             // The tint starts at 40 % at 1 cm off and reaches full colour at about 1.01 m; Lerp
             // clamps t beyond that. A negative rise means the ground is above the target, shown
             // red. Example: rise −0.5 gives t ≈ 0.49 and about 69 % red.
-            var full = v.Unreachable ? OutOfReach : Color.Lerp(Color.white, v.Rise < 0f ? TooHigh : TooLow, Mathf.Lerp(0.4f, 1f, (Mathf.Abs(v.Rise) - 0.01f) / FullColourDeviation));
+            var full = v.Unreachable ? OutOfReach : Color.Lerp(Color.white, v.Rise < 0f ? TooHigh : TooLow, Mathf.Lerp(0.4f, 1f, (Mathf.Abs(v.Rise) - AreaPlan.ChangeThreshold) / FullColourDeviation));
             // Points the budget does not cover are pulled 70 % towards the dark unaffordable
             // colour.
             return v.Selected ? full : Color.Lerp(full, Unaffordable, 0.7f);
@@ -435,9 +435,9 @@ namespace LevelEasily
                 }
                 // A shortage is reported first, then a missing pickaxe, otherwise the area counts
                 // as level.
-                var reason2 = this.shortage != Shortage.None ? Capitalise(ShortageText(this.shortage)) :
+                var reason = this.shortage != Shortage.None ? Capitalise(ShortageText(this.shortage)) :
                     this.plan.Count(VertexState.NeedsPickaxe) > 0 ? "You need a pickaxe in your inventory" : "The area is already level";
-                Refuse(player, reason2);
+                Refuse(player, reason);
                 return;
             }
             // Checked here to refuse at once, and again in the routine after the wait.
@@ -582,7 +582,7 @@ namespace LevelEasily
         /// </summary>
         private IEnumerator PlayWork(Player player, ItemDrop.ItemData hoe, Budget paidFrom, Cost paid, AreaPlan written)
         {
-            var beats = new List<(Vector3 at, System.Action<Vector3> play)>();
+            var beats = new List<(Vector3 at, Action<Vector3> play)>();
             var selectedTiles = written.Vertices.Where(v => v.Selected).ToList();
             var pickedTiles = selectedTiles.Where(v => v.PickVolume > 0f).ToList();
             var stonedTiles = selectedTiles.Where(v => v.StoneVolume > 0f).ToList();
