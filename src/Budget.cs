@@ -203,13 +203,13 @@ namespace LevelEasily
             // Returned unchanged if even the nearest vertex does not fit.
             Cost last = CostOf(0, 0f, 0f, 0f, rates);
             int vertices = 0;
-            float stone = 0f, pick = 0f, ret = 0f;
+            float stone = 0f, pick = 0f, yielded = 0f;
             foreach (VertexPlan vertex in wanted)
             {
                 // The cost is recomputed from running totals because swings round up over the
                 // total: two 0.4 stone fills at 1 per swing need one swing, not two.
                 Cost next = CostOf(vertices + 1, stone + vertex.StoneVolume, pick + vertex.PickVolume,
-                    ret + vertex.YieldVolume, rates);
+                    yielded + vertex.YieldVolume, rates);
                 Shortage shortage = Check(next);
                 if (shortage != Shortage.None)
                 {
@@ -221,7 +221,7 @@ namespace LevelEasily
                 vertices++;
                 stone += vertex.StoneVolume;
                 pick += vertex.PickVolume;
-                ret += vertex.YieldVolume;
+                yielded += vertex.YieldVolume;
                 last = next;
             }
             return (last, Shortage.None);

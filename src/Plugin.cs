@@ -533,14 +533,14 @@ namespace LevelEasily
                 // and the ground may have changed meanwhile; only vertices the claim covers can be
                 // paid for.
                 var paidFrom = Budget.Of(player, this.rates, this.pickaxeSeconds.Value, this.staminaDiscount.Value);
-                var carrying = AreaPlan.Measure(area, target, freeFill, paidFrom.Pickaxe != null, player.m_placementGhost, this.pieceMask);
-                var (paid, reason) = paidFrom.Select(carrying, player.transform.position, this.rates, v => TerrainWriter.Covers(claimed, v));
+                var remeasured = AreaPlan.Measure(area, target, freeFill, paidFrom.Pickaxe != null, player.m_placementGhost, this.pieceMask);
+                var (paid, reason) = paidFrom.Select(remeasured, player.transform.position, this.rates, v => TerrainWriter.Covers(claimed, v));
                 if (paid.Vertices == 0)
                 {
                     Refuse(player, reason != Shortage.None ? Capitalise(ShortageText(reason)) : "The area is already level");
                     yield break;
                 }
-                var blocked = Blocker(player, carrying);
+                var blocked = Blocker(player, remeasured);
                 if (blocked != null)
                 {
                     Refuse(player, blocked);
@@ -550,14 +550,14 @@ namespace LevelEasily
                 // for in full.
                 try
                 {
-                    TerrainWriter.Write(carrying, claimed, this.preserveSoil.Value);
+                    TerrainWriter.Write(remeasured, claimed, this.preserveSoil.Value);
                 }
                 finally
                 {
                     Charge(player, paidFrom, paid);
                 }
                 // the paid swings and hits are heard over the time the work takes
-                StartCoroutine(PlayWork(player, hoe, paidFrom, paid, carrying));
+                StartCoroutine(PlayWork(player, hoe, paidFrom, paid, remeasured));
                 // Assuming the vanilla check compares the time since this value with the place
                 // delay, the hoe stays blocked for paid.Seconds in all: with 6 s paid and a 0.4 s
                 // place delay the value is now + 5.6.
@@ -565,7 +565,7 @@ namespace LevelEasily
                 // so the plan is measured again from the written terrain
                 this.plan = null;
                 // the grass is reset once the terrain change has taken effect
-                StartCoroutine(ResetGrassLater(carrying));
+                StartCoroutine(ResetGrassLater(remeasured));
             }
             finally
             {
